@@ -1,0 +1,7 @@
+namespace SolraFen
+{
+    public interface IPlatformExports
+    {
+        bool ShowAppRatingDialog();
+    }
+}

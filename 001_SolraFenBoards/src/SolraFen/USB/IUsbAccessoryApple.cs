@@ -1,0 +1,16 @@
+using System.Collections.Generic;
+
+namespace SolraFen.USB
+{
+    public interface IUsbAccessoryApple : IUsbInterface
+    {
+        string Serial { get; }
+
+        string Manufacturer { get; }
+
+        string Model { get; }
+
+        // returns a list of IUsbAccessory interfaces
+        List<IUsbAccessoryApple> GetAttachedAccessories();
+    }
+}
