@@ -38,6 +38,12 @@ namespace SolraFen.USB
         public const int CP210x_XON = 0x00;
         public const int CP210x_XOFF = 0x00;
 
+        public static class RequestType
+        {
+            public const int SET_LINE_CTL = CP210x_SET_LINE_CTL;
+            public const int SET_MHS = CP210x_SET_MHS;
+        }
+
         public static bool CP210_SetUartEnabled(this IUsbInterface usbInterface, bool UartEnabled)
         {
             if (UartEnabled)
@@ -97,7 +103,7 @@ namespace SolraFen.USB
                 return CP210_ControlTransfer_HostToDevice_Internal(usbInterface, CP210x_SET_MHS, CP210x_MHS_RTS_OFF, null);
             }
         }
-        public static bool CP210_ControlTransfer_HostToDevice(this IUsbInterface usbInterface, int request, int value, byte[] data)
+        public static bool CP210_ControlTransfer_HostToDevice(this IUsbInterface usbInterface, int request, int value, byte[] data = null)
         {
             return CP210_ControlTransfer_HostToDevice_Internal(usbInterface, request, value, data);
         }

@@ -641,6 +641,38 @@ namespace SolraFen.Devices
             m_currentUsbInterface.Close();
             m_currentUsbInterface.OnDataReceived -= OnDataReceived;
         }
+
+        public bool IsAttachedThroughAXHUB { get; }
+
+        public byte[] WrapPacket(byte[] packet)
+        {
+            C2UP_DataFrame frame = new C2UP_DataFrame(packet);
+            return frame.FrameBuffer.ToArray();
+        }
+
+        public byte[] UnwrapPacket(byte[] packet)
+        {
+            C2UP_DataFrame frame = new C2UP_DataFrame(packet);
+            return frame.Data.ToArray();
+        }
+
+        public bool IsPacketValid(byte[] packet)
+        {
+            C2UP_DataFrame frame = new C2UP_DataFrame(packet);
+            return frame.DataFrameIsOK(false) == DATA_FRAME_STATUS.OK;
+        }
+
+        public bool IsUnwrappedPacketValid(byte[] packet)
+        {
+            C2UP_DataFrame frame = new C2UP_DataFrame(packet);
+            return frame.DataFrameIsOK(false) == DATA_FRAME_STATUS.OK;
+        }
+
+        public byte[] CreateCommandPacket(byte command, byte length, byte[] payloadData)
+        {
+            C2UP_DataFrame frame = new C2UP_DataFrame(FEATURE_ID.UpdateUnit, (ATTRIBUTE_ID)command, OPERATION_ID.SetParameters, payloadData);
+            return frame.FrameBuffer.ToArray();
+        }
         C2UP_FirmwareUpdateFile m_FirmwareUpdateFile = null;
 
         public Task FirmwareUpdateTask()

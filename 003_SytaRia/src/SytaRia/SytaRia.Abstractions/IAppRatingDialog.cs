@@ -1,0 +1,12 @@
+namespace SytaRia.Abstractions
+{
+    /// <summary>
+    /// Interface for AppRatingDialog
+    /// </summary>
+    public interface IAppRatingDialog
+    {
+        bool Show();
+
+        void GoToStoreListing();
+    }
+}
