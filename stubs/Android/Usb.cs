@@ -143,7 +143,7 @@ namespace Android.Hardware.Usb
             DeviceName = "/dev/bus/usb/001/" + (s_NextAddress++).ToString("D3");
         }
 
-        internal Board Board { get; }
+        public Board Board { get; }
         public string DeviceName { get; }
         public int VendorId { get; }
         public int ProductId { get; }

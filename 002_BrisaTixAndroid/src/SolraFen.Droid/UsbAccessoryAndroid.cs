@@ -69,15 +69,11 @@ namespace SolraFen.USB.Droid
 			m_FileDescriptor = null;
 		}
 
-		public override Task<byte[]> ReadAsync()
+		protected override byte[] ReadPacket()
 		{
-			FileInputStream inputStream = m_InputStream;
-			return Task.Run(() =>
-			{
-				byte[] buffer = new byte[READ_BUFFER_SIZE];
-				int length = inputStream.Read(buffer);
-				return (length > 0) ? buffer.Take(length).ToArray() : null;
-			});
+			byte[] buffer = new byte[READ_BUFFER_SIZE];
+			int length = m_InputStream.Read(buffer);
+			return (length > 0) ? buffer.Take(length).ToArray() : null;
 		}
 
 		public Task<bool> WriteAsync(byte[] data)

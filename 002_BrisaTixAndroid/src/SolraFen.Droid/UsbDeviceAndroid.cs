@@ -87,15 +87,12 @@ namespace SolraFen.USB.Droid
 			m_Connection = null;
 		}
 
-		public override Task<byte[]> ReadAsync()
+		protected override byte[] ReadPacket()
 		{
 			UsbDeviceConnection connection = m_Connection;
-			return Task.Run(() =>
-			{
-				byte[] buffer = new byte[m_EndpointIn.MaxPacketSize];
-				int length = (connection == null) ? -1 : connection.BulkTransfer(m_EndpointIn, buffer, buffer.Length, TRANSFER_TIMEOUT);
-				return (length > 0) ? buffer.Take(length).ToArray() : null;
-			});
+			byte[] buffer = new byte[m_EndpointIn.MaxPacketSize];
+			int length = (connection == null) ? -1 : connection.BulkTransfer(m_EndpointIn, buffer, buffer.Length, TRANSFER_TIMEOUT);
+			return (length > 0) ? buffer.Take(length).ToArray() : null;
 		}
 
 		public Task<bool> WriteAsync(byte[] data)

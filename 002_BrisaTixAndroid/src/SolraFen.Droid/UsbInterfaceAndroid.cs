@@ -17,7 +17,13 @@ namespace SolraFen.USB.Droid
 
 		public event Action<byte[]> OnDataReceived;
 
-		public abstract Task<byte[]> ReadAsync();
+		/// <summary>Reads one packet; null when none came in time.</summary>
+		protected abstract byte[] ReadPacket();
+
+		public Task<byte[]> ReadAsync()
+		{
+			return Task.Run(ReadPacket);
+		}
 
 		protected PendingIntent CreatePermissionIntent()
 		{
@@ -28,11 +34,11 @@ namespace SolraFen.USB.Droid
 		{
 			CancellationTokenSource cancellation = new CancellationTokenSource();
 			m_ReadLoopCancellation = cancellation;
-			Task.Run(async () =>
+			new Thread(() =>
 			{
 				while (!cancellation.IsCancellationRequested)
 				{
-					byte[] dataReceived = await ReadAsync();
+					byte[] dataReceived = ReadPacket();
 					if (dataReceived != null && !cancellation.IsCancellationRequested)
 					{
 						try
@@ -45,7 +51,7 @@ namespace SolraFen.USB.Droid
 						}
 					}
 				}
-			});
+			}) { IsBackground = true }.Start();
 		}
 
 		protected void StopReadLoop()
