@@ -95,6 +95,19 @@ namespace BrisaTix.Tests
             Assert.True(updater.IsPacketValid(frame));
             Assert.False(updater.IsPacketValid(Board.Hex("10 03 01 11 00 C0 00 D2")));
             Assert.False(updater.IsPacketValid(Board.Hex("10 03 01 11 00 E0 00 F3")));
+            Assert.Equal(Board.Hex("56 31"), updater.UnwrapPacket(Board.Hex("10 03 01 11 0C A0 02 56 31 47")));
+        }
+
+        [Fact]
+        public void UpdaterFrameOf256BytesOrMoreKeepsTheHighBitsOfItsLength()
+        {
+            var updater = new DeviceQuararixLtdUpdaterProtocol(Usb("Elderix_M"), null);
+            byte[] payload = Enumerable.Range(0, 300).Select(i => (byte)i).ToArray();
+
+            byte[] frame = updater.CreateCommandPacket(0x03, 0, payload);
+            Assert.Equal(0x61, frame[5]);
+            Assert.True(updater.IsPacketValid(frame));
+            Assert.Equal(payload, updater.UnwrapPacket(frame));
         }
     }
 }

@@ -181,11 +181,11 @@ namespace SolraFen.Devices
                 {
                     _FrameBufferSegment = value;
 
-                    if (_FrameBufferSegment.Count < 6)
+                    if (_FrameBufferSegment.Count < 8)
                     {
                         return;
                     }
-                    DataSegment = new ArraySegment<byte>(_FrameBufferSegment.Array, 5, _FrameBufferSegment.Count - 6);
+                    DataSegment = new ArraySegment<byte>(_FrameBufferSegment.Array, 7, _FrameBufferSegment.Count - 8);
                 }
             }
 
@@ -290,7 +290,7 @@ namespace SolraFen.Devices
                 //Layout is crc has:
                 //@ bit 0-4: DataLength high bits from above.... its wierd
                 //@ bit 5-7: (~(DataLength low bits) & 0b111)
-                FrameBuffer[5] = (byte)((~(FrameBuffer[6]) & 0b111) << 5);
+                FrameBuffer[5] = (byte)(FrameBuffer[5] | ((~(FrameBuffer[6]) & 0b111) << 5));
 
                 if (DataLength > 0)
                     Buffer.BlockCopy(Data, 0, FrameBufferSegment.Array, 7 + FrameBufferSegment.Offset, DataLength);
@@ -538,6 +538,33 @@ namespace SolraFen.Devices
             return null;
         }
 
+        private bool SetAndGetParameters(ATTRIBUTE_ID attributeId, byte[] data, int timeout_ms)
+        {
+            C2UP_DataFrame settxframe = new C2UP_DataFrame(FEATURE_ID.UpdateUnit, attributeId, OPERATION_ID.SetAndGetParameters, data, true);
+            C2UP_DataFrame rcvframe = null;
+
+            int numberOfTries = 0;
+            bool success = false;
+            while (numberOfTries++ < MaxNumberOfRetries && !success)
+            {
+                rcvframe = null;
+
+                SetupTaskCompletionSource(attributeId, OPERATION_ID.ReturnParameters, timeout_ms);
+                m_currentUsbInterface.WriteAsync(settxframe.FrameBuffer.ToArray());
+
+                rcvframe = m_currentTaskCompletionSource.Task.Result;
+                if (rcvframe == null)
+                {
+                    m_eventManager.OnDebugOutput(String.Format("SetAndGetParameters({0}): Failed to receive data frame.", attributeId));
+                    continue;
+                }
+
+                success = true;
+            } //End While
+
+            return success;
+        }
+
         #region Interface API Implementation
 
         public void DeviceDiscovery()
@@ -551,8 +578,12 @@ namespace SolraFen.Devices
             {
                 try
                 {
-                    GetBiosVersionString();
-                    GetApplicationVersionString();
+                    string biosVersion = GetBiosVersionString();
+                    string applicationVersion = GetApplicationVersionString();
+
+                    m_eventManager.OnExecuteJavascript("SetBoard({boardId: '', bootVersion: '" + biosVersion + "', applicationVersion: '" + applicationVersion + "', isC2Device: 'true'});");
+                    m_eventManager.OnExecuteJavascript("SetASWCEnabled(false);");
+                    m_eventManager.OnExecuteJavascript("UsbStateChange('connected', { type: 'device'});");
                 }
                 catch (Exception e)
                 {
@@ -682,7 +713,60 @@ namespace SolraFen.Devices
                 try
                 {
                     m_eventManager.OnExecuteJavascript("HandleFirmwareProgress('updateaccepted');");
+                    int lastPercentComplete = 0;
+                    bool updateFailed = false;
                     EnterBootloader();
+                    if (!SetAndGetParameters(ATTRIBUTE_ID.StartFileTransfer, null, 500))
+                    {
+                        m_eventManager.OnExecuteJavascript("HandleFirmwareProgress('fail', 'C206');");
+                        m_eventManager.OnDebugOutput("Update Failure C2_6: StartFileTransfer Failed");
+                        updateFailed = true;
+                    }
+                    else
+                    {
+                        m_eventManager.OnExecuteJavascript("HandleFirmwareProgress('updating');");
+                    }
+
+                    bool areMoreBlocksToSend = !updateFailed;
+                    while (areMoreBlocksToSend)
+                    {
+                        uint blockAddress = m_FirmwareUpdateFile.CurrentAddress;
+                        uint blockSize = m_FirmwareUpdateFile.BlockSize;
+                        byte[] blockData = m_FirmwareUpdateFile.BlockData;
+                        byte[] packetAndData = new byte[blockData.Length + 8];
+                        packetAndData[0] = (byte)((blockAddress >> 24) & 0xFF);
+                        packetAndData[1] = (byte)((blockAddress >> 16) & 0xFF);
+                        packetAndData[2] = (byte)((blockAddress >> 8) & 0xFF);
+                        packetAndData[3] = (byte)((blockAddress >> 0) & 0xFF);
+                        packetAndData[4] = (byte)((blockSize >> 24) & 0xFF);
+                        packetAndData[5] = (byte)((blockSize >> 16) & 0xFF);
+                        packetAndData[6] = (byte)((blockSize >> 8) & 0xFF);
+                        packetAndData[7] = (byte)((blockSize >> 0) & 0xFF);
+                        Buffer.BlockCopy(blockData, 0, packetAndData, 8, blockData.Length);
+
+                        if (!SetAndGetParameters(ATTRIBUTE_ID.UpdateFile, packetAndData, 1000))
+                        {
+                            m_eventManager.OnExecuteJavascript("HandleFirmwareProgress('fail', 'C207');");
+                            m_eventManager.OnDebugOutput("Update Failure C2_7: UpdateFile Failed");
+                            updateFailed = true;
+                            break;
+                        }
+                        int percentComplete = (int)(m_FirmwareUpdateFile.CurrentBlock * 100) / m_FirmwareUpdateFile.BlockCount;
+                        if (lastPercentComplete != percentComplete)
+                        {
+                            m_eventManager.OnExecuteJavascript($"HandleFirmwareProgress({percentComplete});");
+                            m_eventManager.OnDebugOutput($"### REPORTING UPDATE PERCENT {percentComplete}%");
+                            lastPercentComplete = percentComplete;
+                        }
+                        areMoreBlocksToSend = m_FirmwareUpdateFile.IncrementBlock();
+                    }
+
+                    ExitBootloader();
+                    if (!updateFailed)
+                    {
+                        m_eventManager.OnExecuteJavascript("HandleFirmwareProgress(100);");
+                        m_eventManager.OnDebugOutput("###### FIRMWARE UPDATE COMPLETE!");
+                    }
                 }
                 catch (Exception e)
                 {
