@@ -81,16 +81,16 @@ namespace BrisaTix.Tests
             }
         }
 
-        /// <summary>Waits until a line containing the text is shown; fails with everything shown after the timeout.</summary>
-        public string WaitFor(string text, int timeoutMs = 5000)
+        /// <summary>Waits until count lines containing the text are shown; fails with everything shown after the timeout.</summary>
+        public string WaitFor(string text, int timeoutMs = 5000, int count = 1)
         {
             DateTime end = DateTime.UtcNow.AddMilliseconds(timeoutMs);
             while (true)
             {
-                string line = Lines.FirstOrDefault(l => l.Contains(text));
-                if (line != null)
+                string[] lines = Lines.Where(l => l.Contains(text)).ToArray();
+                if (lines.Length >= count)
                 {
-                    return line;
+                    return lines[0];
                 }
                 Assert.True(DateTime.UtcNow < end, $"'{text}' was not shown; shown:\n" + string.Join("\n", Lines));
                 Thread.Sleep(20);

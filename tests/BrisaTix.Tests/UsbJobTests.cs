@@ -301,6 +301,8 @@ namespace BrisaTix.Tests
                 app.WaitFor("JS: UsbStateChange('detached', {type:'device'});");
                 app.Page("checkForDevices");
                 app.WaitFor("JS: HandleConnectionError('E00');");
+                app.Plug(device);
+                app.WaitFor("JS: UsbStateChange('detected'", count: 2);
             }
         }
     }

@@ -103,7 +103,8 @@ namespace SolraFen.USB.Droid
 
 		public bool ControlTransfer(byte requestType, int request, int value, int index, byte[] buffer, int length)
 		{
-			return m_Connection.ControlTransfer((UsbAddressing)requestType, request, value, index, buffer, length, TRANSFER_TIMEOUT) >= 0;
+			UsbDeviceConnection connection = m_Connection;
+			return connection != null && connection.ControlTransfer((UsbAddressing)requestType, request, value, index, buffer, length, TRANSFER_TIMEOUT) >= 0;
 		}
 	}
 }
