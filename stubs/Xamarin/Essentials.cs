@@ -49,7 +49,6 @@ namespace Xamarin.Essentials
     public enum BrowserLaunchMode
     {
         SystemPreferred = 0,
-        External = 1,
     }
 
     public class FeatureNotSupportedException : Exception
