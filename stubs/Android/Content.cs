@@ -19,9 +19,12 @@ namespace Android.Content
 
         internal static void Reset()
         {
-            lock (s_Receivers)
+            lock (s_Preferences)
             {
                 s_Preferences.Clear();
+            }
+            lock (s_Receivers)
+            {
                 s_Receivers.Clear();
             }
         }
@@ -34,7 +37,7 @@ namespace Android.Content
 
         public ISharedPreferences GetSharedPreferences(string name, FileCreationMode mode)
         {
-            lock (s_Receivers)
+            lock (s_Preferences)
             {
                 if (!s_Preferences.TryGetValue(name, out Dictionary<string, object> values))
                 {
