@@ -18,6 +18,14 @@ namespace BrisaTix.Tests
         private static readonly byte[] Firmware = System.Text.Encoding.ASCII.GetBytes("FLASHFILEFRAMEHDR")
             .Concat(new byte[] { 0, 0, 0, 0, 0x10, 0, 0, 0, 0x08, 0 }).Concat(new byte[2048]).ToArray();
 
+        // the same header, 3072 bytes: three blocks; the rules answer the blocks at 0x1000 and 0x1400 only
+        private static readonly byte[] ThreeBlockFirmware = System.Text.Encoding.ASCII.GetBytes("FLASHFILEFRAMEHDR")
+            .Concat(new byte[] { 0, 0, 0, 0, 0x10, 0, 0, 0, 0x0C, 0 }).Concat(new byte[3072]).ToArray();
+        private const string FirstTwoBlocks = @"
+            10 03 01 FF => 10 03 01 FF 0C E0 00 EC
+            10 03 01 03 02 E4 08 00 00 10 00 => 10 03 01 03 0C E0 00 F0
+            10 03 01 03 02 E4 08 00 00 14 00 => 10 03 01 03 0C E0 00 F0";
+
         private static AppRun Connect(string rules)
         {
             var app = new AppRun(AppRun.Device(0x0483, 0x572A, rules, "Elderix_M"));
@@ -67,6 +75,19 @@ namespace BrisaTix.Tests
                 Update(app, server);
                 app.WaitFor("JS: HandleFirmwareProgress('fail', 'C206');", 8000);
                 Assert.DoesNotContain(app.Lines, line => line.Contains("HandleFirmwareProgress(100)"));
+            }
+        }
+
+        [Fact]
+        public void FirmwareUpdateFailsWithC207WhenABlockIsNotAnswered()
+        {
+            using (var server = new TestServer(ThreeBlockFirmware))
+            using (var app = Connect(Versions + FirstTwoBlocks))
+            {
+                Update(app, server);
+                app.WaitFor("JS: HandleFirmwareProgress(33);", 8000);
+                app.WaitFor("JS: HandleFirmwareProgress('fail', 'C207');", 15000);
+                Assert.DoesNotContain(app.Lines, line => line.Contains("HandleFirmwareProgress(66)"));
             }
         }
     }

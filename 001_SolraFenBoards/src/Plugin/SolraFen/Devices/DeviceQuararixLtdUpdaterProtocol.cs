@@ -759,6 +759,8 @@ namespace SolraFen.Devices
                             lastPercentComplete = percentComplete;
                         }
                         areMoreBlocksToSend = m_FirmwareUpdateFile.IncrementBlock();
+                        if (areMoreBlocksToSend)
+                            Task.Delay(1).Wait();
                     }
 
                     ExitBootloader();
