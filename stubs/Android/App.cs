@@ -147,16 +147,18 @@ namespace Android.App
     public sealed class PendingIntent
     {
         internal Intent Intent { get; private set; }
+        internal PendingIntentFlags Flags { get; private set; }
 
         public static PendingIntent GetBroadcast(Context context, int requestCode, Intent intent, PendingIntentFlags flags)
         {
-            return new PendingIntent { Intent = intent };
+            return new PendingIntent { Intent = intent, Flags = flags };
         }
     }
 
     [Flags]
     public enum PendingIntentFlags
     {
+        Mutable = 0x2000000,
         Immutable = 0x4000000,
     }
 

@@ -124,7 +124,9 @@ namespace Android.Hardware.Usb
                         s_Permitted.Add(target);
                     }
                 }
-                Application.Context.SendBroadcast(new Intent(pi.Intent.Action).PutExtra(ExtraPermissionGranted, granted));
+                // As on Android 12 and later, the answer can't be filled into an immutable intent
+                Intent answer = new Intent(pi.Intent.Action);
+                Application.Context.SendBroadcast((pi.Flags & PendingIntentFlags.Immutable) != 0 ? answer : answer.PutExtra(ExtraPermissionGranted, granted));
             });
         }
     }

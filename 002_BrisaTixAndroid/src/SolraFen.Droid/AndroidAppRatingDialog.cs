@@ -24,7 +24,7 @@ namespace SolraFen.Droid
 	{
 		private static int LAUNCHES_UNTIL_PROMPT = 0;
 		private static int DAYS_UNTIL_PROMPT = 0;
-		private static int MILLIS_UNTIL_PROMPT = DAYS_UNTIL_PROMPT * 24 * 60 * 60 * 1000;
+		private static long MILLIS_UNTIL_PROMPT = DAYS_UNTIL_PROMPT * 24L * 60 * 60 * 1000;
 
 		private static string PREF_NAME = "APP_RATER";
 		private static string LAST_PROMPT = "LAST_PROMPT";
@@ -50,7 +50,7 @@ namespace SolraFen.Droid
 			if (!preferences.GetBoolean(DISABLED, false))
 			{
 				int launches = preferences.GetInt(LAUNCHES, 0) + 1;
-				if ((launches > LAUNCHES_UNTIL_PROMPT) && (timeNow > (lastPromptTime + MILLIS_UNTIL_PROMPT)))
+				if ((launches > LAUNCHES_UNTIL_PROMPT) && (timeNow > (lastPromptTime + MILLIS_UNTIL_PROMPT * TimeSpan.TicksPerMillisecond)))
 				{
 					rateDialogStarted = true;
 				}

@@ -72,7 +72,20 @@ namespace SolraFen.USB.Droid
 		protected override byte[] ReadPacket()
 		{
 			byte[] buffer = new byte[READ_BUFFER_SIZE];
-			int length = m_InputStream.Read(buffer);
+			int length;
+			try
+			{
+				length = m_InputStream.Read(buffer);
+			}
+			catch (IOException)
+			{
+				length = -1;
+			}
+			if (length < 0)
+			{
+				// The accessory is closed or gone: nothing more comes in until it is opened again
+				StopReadLoop();
+			}
 			return (length > 0) ? buffer.Take(length).ToArray() : null;
 		}
 

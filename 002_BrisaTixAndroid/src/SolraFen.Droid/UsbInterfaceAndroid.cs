@@ -27,7 +27,7 @@ namespace SolraFen.USB.Droid
 
 		protected PendingIntent CreatePermissionIntent()
 		{
-			return PendingIntent.GetBroadcast(Application.Context, 0, new Intent(UsbReceiverAndroid.ACTION_USB_PERMISSION), PendingIntentFlags.Immutable);
+			return PendingIntent.GetBroadcast(Application.Context, 0, new Intent(UsbReceiverAndroid.ACTION_USB_PERMISSION), PendingIntentFlags.Mutable);
 		}
 
 		protected void StartReadLoop()
