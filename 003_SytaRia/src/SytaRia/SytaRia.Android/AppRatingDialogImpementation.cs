@@ -29,7 +29,7 @@ namespace SytaRia
         {
             static int LAUNCHES_UNTIL_PROMPT = 0;                                                   /// Number of times that app should be launched before ratings popup show up
             static int DAYS_UNTIL_PROMPT = 0;                                                       /// Days untill popup with be shown
-            static int MILLIS_UNTIL_PROMPT = DAYS_UNTIL_PROMPT * 24 * 60 * 60 * 1000;
+            static long MILLIS_UNTIL_PROMPT = DAYS_UNTIL_PROMPT * 24L * 60 * 60 * 1000;
 
             static string PREF_NAME = "APP_RATER";
             static string LAST_PROMPT = "LAST_PROMPT";
@@ -57,7 +57,7 @@ namespace SytaRia
                 if (!pref.GetBoolean(DISABLED, false))
                 {
                     if (launch_count > LAUNCHES_UNTIL_PROMPT
-                        && now > date_firstLaunch + MILLIS_UNTIL_PROMPT)
+                        && now > date_firstLaunch + MILLIS_UNTIL_PROMPT * System.TimeSpan.TicksPerMillisecond)
                     {
                         isShown = true;
                     }
