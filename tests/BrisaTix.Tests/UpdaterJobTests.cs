@@ -26,6 +26,12 @@ namespace BrisaTix.Tests
             10 03 01 03 02 E4 08 00 00 10 00 => 10 03 01 03 0C E0 00 F0
             10 03 01 03 02 E4 08 00 00 14 00 => 10 03 01 03 0C E0 00 F0";
 
+        // the same header, 2304 bytes: two blocks of 1024 and a last one of 256 bytes of 5A
+        private static readonly byte[] PartialBlockFirmware = System.Text.Encoding.ASCII.GetBytes("FLASHFILEFRAMEHDR")
+            .Concat(new byte[] { 0, 0, 0, 0, 0x10, 0, 0, 0, 0x09, 0 }).Concat(new byte[2048]).Concat(Enumerable.Repeat((byte)0x5A, 256)).ToArray();
+        private const string LastPartialBlock = @"
+            10 03 01 03 02 E4 08 00 00 18 00 00 00 04 00 5A => 10 03 01 03 0C E0 00 F0";
+
         private static AppRun Connect(string rules)
         {
             var app = new AppRun(AppRun.Device(0x0483, 0x572A, rules, "Elderix_M"));
@@ -63,6 +69,31 @@ namespace BrisaTix.Tests
                 app.WaitFor("JS: HandleFirmwareProgress('updating');", 5000);
                 app.WaitFor("JS: HandleFirmwareProgress(50);");
                 app.WaitFor("JS: HandleFirmwareProgress(100);", 5000);
+            }
+        }
+
+        [Fact]
+        public void FirmwareUpdateSendsThePartialLastBlock()
+        {
+            using (var server = new TestServer(PartialBlockFirmware))
+            using (var app = Connect(Versions + FirstTwoBlocks + LastPartialBlock))
+            {
+                Update(app, server);
+                app.WaitFor("JS: HandleFirmwareProgress(66);", 8000);
+                app.WaitFor("JS: HandleFirmwareProgress(100);", 5000);
+            }
+        }
+
+        [Fact]
+        public void AFileWithoutItsHeaderIsRefused_StartingTheUpdateThenFailsWithC208()
+        {
+            using (var server = new TestServer(System.Text.Encoding.ASCII.GetBytes("NOT A FIRMWARE FILE")))
+            using (var app = Connect(Versions + Updates))
+            {
+                app.Page("ajax", $"{{\"url\": \"{server.Url}firmware.bin\", \"returnType\": \"firmwareFile\", \"cb\": \"Loaded\"}}");
+                app.WaitFor("JS: Loaded({success: false, obj:{}})");
+                app.Page("usbCommand", "{\"cmd\": \"startFirmwareUpdate\", \"buffer\": null}");
+                app.WaitFor("JS: HandleFirmwareProgress('fail', 'C208');", 8000);
             }
         }
 

@@ -19,9 +19,11 @@ namespace BrisaTix.Tests
             01 F0 20 00 EB 04 => 01 0F 20 00 00 04
             FF FF => 38
             AA AA => 41";
+        private const string BootloaderApplicationId = @"
+            AA FF 08 => AA 55 08 00 3C 41 44 50 31 32 33 20 45 6C 64 65 72 69 78 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 02 07 25";
         private const string BootloaderBoard = @"
             AA FF 01 => AA 55 01 00 10 42 6F 6F 74 6C 6F 61 64 65 72 20 76 31 2E 30 35 76
-            AA FF 08 => AA 55 08 00 3C 41 44 50 31 32 33 20 45 6C 64 65 72 69 78 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 02 07 25
+            AA FF 0A => AA 55 0A 00 01 00 0B
             AA FF 05 => AA 55 05 00 01 01 07
             AA FF 02 => AA 55 02 00 00 02
             AA FF 03 => AA 55 03 00 00 03
@@ -98,6 +100,18 @@ namespace BrisaTix.Tests
         }
 
         [Fact]
+        public void AnUnknownDeviceAfterABoardThatIsNotOpenYetIsE03()
+        {
+            using (var app = new AppRun(AppRun.Device(0x04D8, 0xF805, ""), AppRun.Device(0x1234, 0x5678, "")))
+            {
+                app.Page("checkForDevices");
+                app.WaitFor("UsbStateChange('detected', {type: 'device', vid: 1240, pid: 63493});");
+                app.WaitFor("JS: HandleConnectionError('E03');");
+                Assert.DoesNotContain(app.Lines, line => line.Contains("vid: 4660"));
+            }
+        }
+
+        [Fact]
         public void ADeniedPermissionIsToldToThePage()
         {
             using (var app = new AppRun(AppRun.Device(0x04D8, 0xF805, "")))
@@ -161,10 +175,12 @@ namespace BrisaTix.Tests
             }
         }
 
-        [Fact]
-        public void FirmwareUpdateOfARenvaVelBoardRunsTo100()
+        [Theory]
+        [InlineData(44)]
+        [InlineData(10)]
+        public void FirmwareUpdateOfARenvaVelBoardRunsTo100(int lastBlockLength)
         {
-            byte[] firmware = Enumerable.Repeat((byte)0xAA, 44).Concat(Enumerable.Repeat((byte)0xFF, 44)).ToArray();
+            byte[] firmware = Enumerable.Repeat((byte)0xAA, 44).Concat(Enumerable.Repeat((byte)0xFF, lastBlockLength)).ToArray();
             using (var server = new TestServer(firmware))
             using (var app = Connect(AppRun.Device(0x04D8, 0xF805, RenvaVelBoard)))
             {
@@ -193,6 +209,25 @@ namespace BrisaTix.Tests
                 app.WaitFor("JS: UsbStateChange('detached', {type:'device'});");
             }
         }
+
+        [Fact]
+        public void FirmwareUpdateFailsWithCW01WhenTheBoardIsPulledOutDuringTheBlocks()
+        {
+            UsbDevice device = AppRun.Device(0x04D8, 0xF805, RenvaVelBoard);
+            byte[] firmware = Enumerable.Repeat((byte)0xAA, 44).Concat(Enumerable.Repeat((byte)0xBB, 44)).ToArray();
+            using (var server = new TestServer(firmware))
+            using (var app = Connect(device))
+            {
+                UsbCommand(app, "deviceDiscovery");
+                app.WaitFor(SetBoard);
+                LoadFirmware(app, server);
+                UsbCommand(app, "startFirmwareUpdate");
+                app.WaitFor("JS: HandleFirmwareProgress(0);", 10000);
+                app.Unplug(device);
+                app.WaitFor("JS: HandleFirmwareProgress('fail', 'CW01');");
+            }
+        }
+
         [Fact]
         public void MicrochipType2TalksInHidFrames()
         {
@@ -247,9 +282,33 @@ namespace BrisaTix.Tests
         }
 
         [Fact]
-        public void FtdiSerialAdapterStripsItsStatusBytes()
+        public void CdcJoinsAnAckSequenceThatComesInTwoUsbPackets()
         {
-            using (var app = Connect(AppRun.Device(0x0403, 0x6001, "01 F0 10 03 A0 01 0F 58 04 => 01 60 " + Identity)))
+            // the 0x39 of the begin reply's second packet and the 39 41 of the first block's reply make one acknowledgement
+            string cdc = "01 F0 10 03 A0 01 0F 58 04 => " + Identity + @"
+                01 F0 20 00 EB 04 => 01 0F 20 00 00 04 " + string.Concat(Enumerable.Repeat("00 ", 58)) + @"39
+                AA AA => 39 41
+                FF FF => 38";
+            byte[] firmware = Enumerable.Repeat((byte)0xAA, 44).Concat(Enumerable.Repeat((byte)0xFF, 44)).ToArray();
+            using (var server = new TestServer(firmware))
+            using (var app = Connect(AppRun.Device(0x04D8, 0x00DF, cdc)))
+            {
+                UsbCommand(app, "deviceDiscovery");
+                app.WaitFor(SetBoard);
+                LoadFirmware(app, server);
+                UsbCommand(app, "startFirmwareUpdate");
+                app.WaitFor("JS: HandleFirmwareProgress(100);", 10000);
+                Assert.DoesNotContain(app.Lines, line => line.Contains("'fail'"));
+            }
+        }
+
+        [Theory]
+        [InlineData("01 60 " + Identity)]
+        // noise before the reply, which goes on in the adapter's next packet after its own status bytes
+        [InlineData("01 60 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 01 0F 10 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 20 01 60 20 20 20 20 20 20 20 20 20 20 1A 09 43 57 49 32 35 37 33 33 38 1B 03 31 2E 32 1C 03 33 2E 34 00 04")]
+        public void FtdiSerialAdapterStripsItsStatusBytes(string reply)
+        {
+            using (var app = Connect(AppRun.Device(0x0403, 0x6001, "01 F0 10 03 A0 01 0F 58 04 => " + reply)))
             {
                 UsbCommand(app, "deviceDiscovery");
                 app.WaitFor(SetBoard);
@@ -270,11 +329,13 @@ namespace BrisaTix.Tests
             }
         }
 
-        [Fact]
-        public void QuararixBootloaderBoardIsIdentifiedAndUpdated_ThenRemembered()
+        [Theory]
+        [InlineData(512, 50)]
+        [InlineData(640, 66)]
+        public void QuararixBootloaderBoardIsIdentifiedAndUpdated_ThenRemembered(int size, int lastProgress)
         {
-            byte[] firmware = System.Text.Encoding.ASCII.GetBytes("FLASHFILEFRAMEHDR").Concat(new byte[] { 0, 0, 0, 0, 0x10, 0, 0, 0, 2, 0 }).Concat(new byte[512]).ToArray();
-            UsbDevice device = AppRun.Device(0x10C4, 0xEA60, BootloaderBoard, "Elderix_2");
+            byte[] firmware = System.Text.Encoding.ASCII.GetBytes("FLASHFILEFRAMEHDR").Concat(new byte[] { 0, 0, 0, 0, 0x10, 0, 0, 0, (byte)(size >> 8), (byte)size }).Concat(new byte[size]).ToArray();
+            UsbDevice device = AppRun.Device(0x10C4, 0xEA60, BootloaderBoard + BootloaderApplicationId, "Elderix_2");
             using (var server = new TestServer(firmware))
             using (var app = Connect(device))
             {
@@ -283,10 +344,22 @@ namespace BrisaTix.Tests
                 app.WaitFor("JS: SetBoard({boardId: 'ADP123', bootVersion: '1.05', applicationMajorVersion: '2', applicationMinorVersion: '07', isC2Device: 'true'});", 10000);
                 LoadFirmware(app, server);
                 UsbCommand(app, "startFirmwareUpdate");
-                app.WaitFor("JS: HandleFirmwareProgress(50);", 10000);
+                app.WaitFor($"JS: HandleFirmwareProgress({lastProgress});", 10000);
                 app.WaitFor("JS: HandleFirmwareProgress(100);", 10000);
                 UsbCommand(app, "deviceDiscovery");
                 app.WaitFor("JS: SetPreviouslyConnectedC2Devices([\"ADP123\"], true);", 10000);
+            }
+        }
+
+        [Fact]
+        public void QuararixBootloaderBoardWithoutApplicationIdIsStillShownAndReset()
+        {
+            UsbDevice device = AppRun.Device(0x10C4, 0xEA60, BootloaderBoard, "Elderix_2");
+            using (var app = Connect(device))
+            {
+                UsbCommand(app, "deviceDiscovery");
+                app.WaitFor("JS: SetBoard({boardId: '', bootVersion: '', applicationMajorVersion: 'None', applicationMinorVersion: 'None', isC2Device: 'true'});", 10000);
+                WaitForTrace(device.Board, "AAFF06000006|");
             }
         }
 

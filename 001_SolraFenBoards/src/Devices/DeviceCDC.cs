@@ -93,16 +93,15 @@ namespace SolraFen.Devices
                         m_bufferOffset = 0;
                         return;
                     }
-                    if (m_bufferOffset == 0)
+                    if (m_bufferOffset == receivePacket.Length)
                     {
-                        Buffer.BlockCopy(m_buffer, m_bufferOffset, receivePacket, 0, receivePacket.Length);
-                        m_bufferOffset += receivePacket.Length;
+                        // First part of the sequence: it is already in the buffer, wait for the rest
                     }
                     else
                     {
-                        Buffer.BlockCopy(m_buffer, m_bufferOffset, receivePacket, 0, receivePacket.Length);
-                        m_bufferOffset += receivePacket.Length;
-                        base.OnDataReceived(m_buffer);
+                        byte[] sequence = new byte[m_bufferOffset];
+                        Buffer.BlockCopy(m_buffer, 0, sequence, 0, m_bufferOffset);
+                        base.OnDataReceived(sequence);
                         Array.Clear(m_buffer, 0, m_buffer.Length);
                         m_bufferOffset = 0;
                     }

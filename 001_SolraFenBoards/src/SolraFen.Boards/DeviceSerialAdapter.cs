@@ -90,6 +90,11 @@ namespace SolraFen.Devices
                     else
                     {
                         int dataLength = receivePacket.Length - 2;
+                        if (m_bufferOffset + dataLength > m_buffer.Length)
+                        {
+                            Array.Clear(m_buffer, 0, m_buffer.Length);
+                            m_bufferOffset = 0;
+                        }
                         Buffer.BlockCopy(receivePacket, 2, m_buffer, m_bufferOffset, dataLength);
 
                         // Scan to see if we have the full packet
@@ -98,7 +103,7 @@ namespace SolraFen.Devices
                         if ((dataStartIndex >= 0) && (dataEndIndex >= 4))
                         {
                             // Full message received
-                            byte[] fullMessage = new byte[dataEndIndex + 1];
+                            byte[] fullMessage = new byte[dataEndIndex - dataStartIndex + 1];
                             Buffer.BlockCopy(m_buffer, dataStartIndex, fullMessage, 0, fullMessage.Length);
                             base.OnDataReceived(fullMessage);
                             Array.Clear(m_buffer, 0, m_buffer.Length);
@@ -134,6 +139,7 @@ namespace SolraFen.Devices
                             base.OnDataReceived(m_buffer);
                             Array.Clear(m_buffer, 0, m_buffer.Length);
                             m_bufferOffset = 0;
+                            return;
                         }
 
                         if ((dataLength == 3) && (receivePacket[2] == 0x39))
@@ -143,7 +149,12 @@ namespace SolraFen.Devices
                             base.OnDataReceived(m_buffer);
                             Array.Clear(m_buffer, 0, m_buffer.Length);
                             m_bufferOffset = 0;
+                            return;
                         }
+
+                        // Part of a message: keep it and wait for the rest
+                        m_bufferOffset += dataLength;
+                        return;
                     }
 
                     m_bufferOffset = 0;

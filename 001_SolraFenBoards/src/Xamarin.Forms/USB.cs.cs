@@ -114,7 +114,7 @@ namespace SolraFen.USB
         private static byte[] GetLineCtl(IUsbInterface usbInterface)
         {
             byte[] buffer = new byte[2];
-            CP210_ControlTransfer_HostToDevice_Internal(usbInterface, CP210x_GET_LINE_CTL, 0, buffer);
+            (usbInterface as IUsbDeviceAndroid).ControlTransfer(CP210x_REQTYPE_DEVICE2HOST, CP210x_GET_LINE_CTL, 0, 0, buffer, buffer.Length);
             return buffer;
         }
     }
@@ -212,12 +212,13 @@ namespace SolraFen.USB
             return BaseInterface.WriteAsync(data);
         }
 
-        public void ControlTransfer(byte requestType, int request, int value, int index, byte[] buffer, int length)
+        public bool ControlTransfer(byte requestType, int request, int value, int index, byte[] buffer, int length)
         {
             if (BaseInterface is IUsbDeviceAndroid)
             {
-                (BaseInterface as IUsbDeviceAndroid).ControlTransfer(requestType, request, value, index, buffer, length);
+                return (BaseInterface as IUsbDeviceAndroid).ControlTransfer(requestType, request, value, index, buffer, length);
             }
+            return false;
          }
         Task ReceiveDataWorkerTask;
         CancellationTokenSource cts = null;
@@ -226,15 +227,17 @@ namespace SolraFen.USB
             if (cts == null)
             {
                 cts = new CancellationTokenSource();
-                ReceiveDataWorkerTask = ReceiveDataWorker(cts.Token);
+                ReceiveDataWorkerTask = ReceiveDataWorker(cts);
             }
         }
         private void StopReceiveDataTask()
         {
             cts?.Cancel();
+            cts = null;
         }
-        private Task ReceiveDataWorker(CancellationToken ct)
+        private Task ReceiveDataWorker(CancellationTokenSource source)
         {
+            CancellationToken ct = source.Token;
             return Task.Run(async () =>
             {
                 do
@@ -252,8 +255,7 @@ namespace SolraFen.USB
                         }
                     }
                 } while (!ct.IsCancellationRequested);
-                cts.Dispose();
-                cts = null;
+                source.Dispose();
                 return;
             });
         }

@@ -57,6 +57,7 @@ namespace BrisaTix
             foreach (IUsbInterface usbInterface in availableDevicesList)
             {
                 m_usbInterface = usbInterface;
+                m_deviceInterface = null;
 
                 if ((usbInterface is IUsbAccessoryAndroid) ||
                     usbInterface is IUsbAccessoryApple)
@@ -163,11 +164,13 @@ namespace BrisaTix
                         {
                             m_eventManager.OnDeviceConnectionFailed(usbInterface);
                             m_eventManager.OnExecuteJavascript($"HandleConnectionError('E01');");
+                            m_deviceInterface.Close();
                         }
                     }
                     catch (Exception e)
                     {
                         m_eventManager.OnExecuteJavascript($"HandleConnectionError('E02');");
+                        m_deviceInterface.Close();
                     }
                 }
                 else

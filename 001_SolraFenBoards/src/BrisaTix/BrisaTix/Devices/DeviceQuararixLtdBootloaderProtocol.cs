@@ -27,7 +27,7 @@ namespace SolraFen.Devices
 			ResetDecryptionCypher = 0x07,
 			ApplicationIDData = 0x08,
 			ProgramFlashBlock = 0x09,
-			ResourceFileInformation = 0x08,
+			ResourceFileInformation = 0x0A,
 			CheckSectionCRC = 0x0B
 		};
 
@@ -380,14 +380,20 @@ namespace SolraFen.Devices
 			{
 				m_currentTaskCompletionSource = new TaskCompletionSource<C2BL_DataFrame>();
 
-				m_TimeoutTaskCancellationSource = new System.Threading.CancellationTokenSource();
-				Task.Delay(timeout_ms, m_TimeoutTaskCancellationSource.Token).ContinueWith((Task delayTask) =>
+				System.Threading.CancellationTokenSource timeoutSource = m_TimeoutTaskCancellationSource = new System.Threading.CancellationTokenSource();
+				Task.Delay(timeout_ms, timeoutSource.Token).ContinueWith((Task delayTask) =>
 				{
-					m_TimeoutTaskCancellationSource.Dispose();
-					m_TimeoutTaskCancellationSource = null;
-					if (!delayTask.IsCanceled)
+					lock (TaskCompletionLock)
 					{
-						HandleCompletedDataFrame(null);
+						// Only the current command's timeout may clear its source or complete it
+						timeoutSource.Dispose();
+						if (m_TimeoutTaskCancellationSource != timeoutSource)
+							return;
+						m_TimeoutTaskCancellationSource = null;
+						if (!delayTask.IsCanceled)
+						{
+							HandleCompletedDataFrame(null);
+						}
 					}
 				});
 			}
@@ -523,7 +529,7 @@ namespace SolraFen.Devices
 		}
 		private string GetResourceFileInformation()
 		{
-			C2BL_DataFrame sendFrame = new C2BL_DataFrame(PACKET_COMMAND.ApplicationIDData, null);
+			C2BL_DataFrame sendFrame = new C2BL_DataFrame(PACKET_COMMAND.ResourceFileInformation, null);
 			C2BL_DataFrame receiveFrame = null;
 			int numberOfTries = 0;
 			bool success = false;
@@ -541,7 +547,7 @@ namespace SolraFen.Devices
 					m_eventManager.OnDebugOutput("GetResourceFileInformation(): Failed to receive data frame.");
 					continue;
 				}
-				if (receiveFrame.Command != PACKET_COMMAND.ApplicationIDData)
+				if (receiveFrame.Command != PACKET_COMMAND.ResourceFileInformation)
 				{
 					m_eventManager.OnDebugOutput(string.Format("GetResourceFileInformation(): Data frame with incorrect command received: {0}", receiveFrame.Command));
 					continue;
@@ -742,7 +748,7 @@ namespace SolraFen.Devices
 					m_eventManager.OnDebugOutput("ProgramFlashBlock(): Failed to receive data frame.");
 					continue;
 				}
-				if (receiveFrame.Command != PACKET_COMMAND.ProgramApplicationFlashBlock)
+				if (receiveFrame.Command != PACKET_COMMAND.ProgramFlashBlock)
 				{
 					m_eventManager.OnDebugOutput("ProgramFlashBlock(): Data frame with incorrect command received.");
 					continue;
@@ -796,14 +802,17 @@ namespace SolraFen.Devices
 
 		public void OnDataReceived(byte[] receivePacket)
 		{
-			Buffer.BlockCopy(receivePacket, 0, databuffer, databufferlength, receivePacket.Length);
-			databufferlength += receivePacket.Length;
-
-			currentReceiveFrame.FrameBufferSegment = new ArraySegment<byte>(databuffer, 0, databufferlength);
-
-			if (currentReceiveFrame.IsFromInterface() && currentReceiveFrame.DataFrameIsOK(true))
+			lock (TaskCompletionLock)
 			{
-				HandleCompletedDataFrame(currentReceiveFrame);
+				Buffer.BlockCopy(receivePacket, 0, databuffer, databufferlength, receivePacket.Length);
+				databufferlength += receivePacket.Length;
+
+				currentReceiveFrame = new C2BL_DataFrame(databuffer.Take(databufferlength).ToArray());
+
+				if (currentReceiveFrame.IsFromInterface() && currentReceiveFrame.DataFrameIsOK(true))
+				{
+					HandleCompletedDataFrame(currentReceiveFrame);
+				}
 			}
 		}
 
@@ -823,8 +832,7 @@ namespace SolraFen.Devices
 				{
 					if (firmwareFile[i] != CONST_FLASHFILE[i])
 					{
-						Console.WriteLine("DeviceQuararixLtdBootloaderProtocol.FirmwareUpdateFile Invalid File.");
-						return;
+						throw new System.IO.InvalidDataException("DeviceQuararixLtdBootloaderProtocol.FirmwareUpdateFile Invalid File.");
 					}
 				}
 				int frameHdrIndex = 0;
@@ -844,8 +852,7 @@ namespace SolraFen.Devices
 				}
 				if (!success)
 				{
-					Console.WriteLine("DeviceQuararixLtdBootloaderProtocol.FirmwareUpdateFile Invalid File 2.");
-					return;
+					throw new System.IO.InvalidDataException("DeviceQuararixLtdBootloaderProtocol.FirmwareUpdateFile Invalid File 2.");
 				}
 				StartAddress += ((UInt32)firmwareFile[frameHdrIndex + 3]) << 24;
 				StartAddress += ((UInt32)firmwareFile[frameHdrIndex + 4]) << 16;
@@ -862,7 +869,7 @@ namespace SolraFen.Devices
 				BlockSize = _blockSize;
 				buffer = firmwareFile;
 
-				BlockCount = (int)Math.Ceiling((decimal)(UploadSize / BlockSize));
+				BlockCount = (int)Math.Ceiling((decimal)UploadSize / BlockSize);
 			}
 			UInt32 UploadSize = 0;
 			UInt32 DataStartIndex = 0;
@@ -880,7 +887,7 @@ namespace SolraFen.Devices
 			public bool IncrementBlock()
 			{
 				CurrentBlock = CurrentBlock + 1;
-				if (CurrentBlock >= UploadSize / BlockSize)
+				if (CurrentBlock >= BlockCount)
 					return false;
 				return true;
 			}
@@ -889,9 +896,10 @@ namespace SolraFen.Devices
 				get
 				{
 					byte[] result = new byte[BlockSize];
-					if (buffer.Length >= ((CurrentBlock + 1) * BlockSize))
+					UInt32 length = Math.Min(BlockSize, UploadSize - CurrentBlock * BlockSize);
+					if (buffer.Length >= CurrentBlock * BlockSize + DataStartIndex + length)
 					{
-						Buffer.BlockCopy(buffer, (int)(CurrentBlock * BlockSize + DataStartIndex), result, 0, (int)BlockSize);
+						Buffer.BlockCopy(buffer, (int)(CurrentBlock * BlockSize + DataStartIndex), result, 0, (int)length);
 					}
 					return result;
 				}
@@ -904,6 +912,8 @@ namespace SolraFen.Devices
 			switch (cmd)
 			{
 				case "firmwareFile":
+					// A file that is not valid is not kept, nor the one before it
+					m_FirmwareUpdateFile = null;
 					m_FirmwareUpdateFile = new C2BL_FirmwareUpdateFile(buffer);
 					break;
 				case "startFirmwareUpdate":
@@ -933,7 +943,7 @@ namespace SolraFen.Devices
 				{
 					if (IsAttachedThroughAXHUB)
 					{
-						m_eventManager.OnExecuteJavascript("SetBoard({boardId: '', bootVersion: '" + BoardInfo.BootVersion + "', applicationMajorVersion: '" + 0 + "', applicationMinorVersion: '" + 0 + "', isC2Device: 'true'});");
+						m_eventManager.OnExecuteJavascript("SetBoard({boardId: '', bootVersion: '" + BoardInfo?.BootVersion + "', applicationMajorVersion: '" + 0 + "', applicationMinorVersion: '" + 0 + "', isC2Device: 'true'});");
 						m_eventManager.OnExecuteJavascript("SetASWCEnabled(false);");
 						m_eventManager.OnExecuteJavascript("UsbStateChange('connected', { type: 'device'});");
 						return;
@@ -949,8 +959,8 @@ namespace SolraFen.Devices
 
 					m_eventManager.OnExecuteJavascript("SetPreviouslyConnectedC2Devices([\"" + LastC2DeviceInUpdateTask + "\"], " + (PreviousUpdateStatusSuccess ? "true" : "false") + ");");
 
-					var majorVersion = BoardInfo.AppIdData.ApplicationMajorVersion == 255 ? "None" : BoardInfo.AppIdData.ApplicationMajorVersion.ToString();
-					var minorVersion = BoardInfo.AppIdData.ApplicationMinorVersion == 255 ? "None" : BoardInfo.AppIdData.ApplicationMinorVersion.ToString().PadLeft(2, '0');
+					var majorVersion = BoardInfo.AppIdData == null || BoardInfo.AppIdData.ApplicationMajorVersion == 255 ? "None" : BoardInfo.AppIdData.ApplicationMajorVersion.ToString();
+					var minorVersion = BoardInfo.AppIdData == null || BoardInfo.AppIdData.ApplicationMinorVersion == 255 ? "None" : BoardInfo.AppIdData.ApplicationMinorVersion.ToString().PadLeft(2, '0');
 
 					m_eventManager.OnExecuteJavascript("SetBoard({boardId: '" + BoardInfo.BoardId + "', bootVersion: '" + BoardInfo.BootVersion + "', applicationMajorVersion: '" + majorVersion + "', applicationMinorVersion: '" + minorVersion + "', isC2Device: 'true'});");
 					m_eventManager.OnExecuteJavascript("SetASWCEnabled(false);");
@@ -1041,7 +1051,10 @@ namespace SolraFen.Devices
 				}
 				catch (Exception e)
 				{
+					m_eventManager.OnExecuteJavascript("HandleFirmwareProgress('fail', 'C208');");
 					m_eventManager.OnDebugOutput("DeviceQuararixLtdBootloaderProtocol.FirmwareUpdateTask Task threw an exception: " + e.Message);
+					ResetProcessor();
+					ExitBootloader();
 				}
 				return;
 			});

@@ -125,13 +125,20 @@ namespace SolraFen.Devices
                 m_CurrentOperation = expectedResponse;
 
                 m_currentTaskCompletionSource = new TaskCompletionSource<C2UP_DataFrame>();
-                m_TimeoutTaskCancellationSource = new CancellationTokenSource();
-                Task.Delay(timeout_ms, m_TimeoutTaskCancellationSource.Token).ContinueWith((delayTask) =>
+                CancellationTokenSource timeoutSource = m_TimeoutTaskCancellationSource = new CancellationTokenSource();
+                Task.Delay(timeout_ms, timeoutSource.Token).ContinueWith((delayTask) =>
                 {
-                    m_TimeoutTaskCancellationSource.Dispose();
-                    m_TimeoutTaskCancellationSource = null;
-                    if (!delayTask.IsCanceled)
-                        HandleCompletedDataFrame(null);
+                    // Only the current request's timeout may clear its source or complete it, and not while a frame is being received
+                    lock (m_DataReceiveLock)
+                    lock (TaskCompletionLock)
+                    {
+                        timeoutSource.Dispose();
+                        if (m_TimeoutTaskCancellationSource != timeoutSource)
+                            return;
+                        m_TimeoutTaskCancellationSource = null;
+                        if (!delayTask.IsCanceled)
+                            HandleCompletedDataFrame(null);
+                    }
                 });
             }
         }
@@ -391,6 +398,8 @@ namespace SolraFen.Devices
         {
             lock (m_DataReceiveLock)
             {
+                if (databufferlength + receivePacket.Length > databuffer.Length)
+                    databufferlength = 0;
                 Buffer.BlockCopy(receivePacket, 0, databuffer, databufferlength, receivePacket.Length);
                 databufferlength += receivePacket.Length;
 
@@ -403,11 +412,16 @@ namespace SolraFen.Devices
                     switch (frameTest)
                     {
                         case DATA_FRAME_STATUS.OK://FRAME IS GOOD
-                            byte[] fullMessage = new byte[databufferlength];
-                            Buffer.BlockCopy(databuffer, 0, fullMessage, 0, databufferlength);
+                            byte[] fullMessage = new byte[8 + currentReceiveFrame.DataLength];
+                            int nextFrameLength = databufferlength - fullMessage.Length;
+                            Buffer.BlockCopy(databuffer, 0, fullMessage, 0, fullMessage.Length);
                             HandleCompletedDataFrame(new C2UP_DataFrame(fullMessage));
+                            // Keep the bytes of the next frame
+                            Buffer.BlockCopy(databuffer, fullMessage.Length, databuffer, 0, nextFrameLength);
+                            databufferlength = nextFrameLength;
                             break;
                         case DATA_FRAME_STATUS.InvalidSOF://WRONG BYTES
+                        case DATA_FRAME_STATUS.InvalidLengthBytes://WRONG LENGTH CHECK BITS
                         case DATA_FRAME_STATUS.InvalidCRC://WRONG CRC
                                                           //Shift
                             bool didCorrectData = false;
@@ -607,6 +621,8 @@ namespace SolraFen.Devices
                     }
                 case "firmwareFile":
                     {
+                        // A file that is not valid is not kept, nor the one before it
+                        m_FirmwareUpdateFile = null;
                         m_FirmwareUpdateFile = new C2UP_FirmwareUpdateFile(buffer, 1024);
                         break;
                     }
@@ -772,7 +788,9 @@ namespace SolraFen.Devices
                 }
                 catch (Exception e)
                 {
+                    m_eventManager.OnExecuteJavascript("HandleFirmwareProgress('fail', 'C208');");
                     m_eventManager.OnDebugOutput("DeviceQuararixLtdBootloaderProtocol.FirmwareUpdateTask Task threw an exception: " + e.Message);
+                    ExitBootloader();
                 }
 
             });
@@ -795,8 +813,7 @@ namespace SolraFen.Devices
                 {
                     if (firmwareFile[i] != CONST_FLASHFILE[i])
                     {
-                        Console.WriteLine("DeviceQuararixLtdBootloaderProtocol.FirmwareUpdateFile Invalid File.");
-                        return;
+                        throw new InvalidDataException("DeviceQuararixLtdBootloaderProtocol.FirmwareUpdateFile Invalid File.");
                     }
                 }
 
@@ -820,8 +837,7 @@ namespace SolraFen.Devices
                 }
                 if (!foundHeader)
                 {
-                    Console.WriteLine("DeviceQuararixLtdBootloaderProtocol.FirmwareUpdateFile Invalid File 2.");
-                    return;
+                    throw new InvalidDataException("DeviceQuararixLtdBootloaderProtocol.FirmwareUpdateFile Invalid File 2.");
                 }
 
                 StartAddress += (uint)firmwareFile[firmwareStartIndex + 3] << 24;
@@ -867,15 +883,16 @@ namespace SolraFen.Devices
             public bool IncrementBlock()
             {
                 CurrentBlock++;
-                return CurrentBlock < (UploadSize / BlockSize);
+                return CurrentBlock < BlockCount;
             }
             public byte[] BlockData
             {
                 get
                 {
                     byte[] blockData = new byte[BlockSize];
-                    if (buffer.Length >= (CurrentBlock + 1) * BlockSize)
-                        Buffer.BlockCopy(buffer, (int)((CurrentBlock * BlockSize) + DataStartIndex), blockData, 0, (int)BlockSize);
+                    uint length = Math.Min(BlockSize, UploadSize - (CurrentBlock * BlockSize));
+                    if (buffer.Length >= (CurrentBlock * BlockSize) + DataStartIndex + length)
+                        Buffer.BlockCopy(buffer, (int)((CurrentBlock * BlockSize) + DataStartIndex), blockData, 0, (int)length);
                     return blockData;
                 }
             }

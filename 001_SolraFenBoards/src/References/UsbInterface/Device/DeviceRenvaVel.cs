@@ -163,7 +163,7 @@ namespace SolraFen.Devices {
 				CurrentBlock = 0;
 				blockSize = _blockSize;
 				buffer = firmwareFile;
-				BlockCount = (int)Math.Ceiling((decimal)(firmwareFile.Length / blockSize));
+				BlockCount = (int)Math.Ceiling((decimal)firmwareFile.Length / blockSize);
 			}
 
 			public int BlockCount { get; }
@@ -177,9 +177,9 @@ namespace SolraFen.Devices {
 			public byte[] GetNextBlock()
 			{
 				byte[] data = new byte[blockSize];
-				if (buffer.Length >= (CurrentBlock + 1) * blockSize)
+				if (buffer.Length > CurrentBlock * blockSize)
 				{
-					System.Buffer.BlockCopy(buffer, CurrentBlock * blockSize, data, 0, blockSize);
+					System.Buffer.BlockCopy(buffer, CurrentBlock * blockSize, data, 0, Math.Min(blockSize, buffer.Length - CurrentBlock * blockSize));
 				}
 				return data;
 			}
@@ -262,11 +262,14 @@ namespace SolraFen.Devices {
 			KeepAliveTimer = null;
 
 			m_currentUsbInterface?.Close();
-			m_usbReadRequestQueue?.Clear();
+			lock (m_usbReadRequestQueue)
+			{
+				m_usbReadRequestQueue.Clear();
+			}
 			m_receiverState = RECEIVER_STATE.IDLE;
 
 			// Cancel the firmware update task if it is open
-			if (m_firmwareUpdateState != null && m_firmwareUpdateState.Task.Status != TaskStatus.RanToCompletion){
+			if (FWUpdateInProgress){
 				m_eventManager.OnExecuteJavascript("HandleFirmwareProgress('fail', 'CW01');");
 			}
 			BoardId = null;
@@ -612,6 +615,7 @@ namespace SolraFen.Devices {
 									 m_usbFirmwareUpdateFile.IncrementBlock();
 
 									if(BoardId.boardId != "CWI257348" && m_usbFirmwareUpdateFile.CurrentBlock >= m_usbFirmwareUpdateFile.BlockCount) {
+										FWUpdateInProgress = false;
 										m_eventManager.OnExecuteJavascript("HandleFirmwareProgress('fail', 'CW04');");
 										m_eventManager.OnDebugOutput($"Update Failure 4: Last block sent without Firmware Update Complete Response");
 									}
@@ -884,8 +888,11 @@ namespace SolraFen.Devices {
 					.ContinueWith((Task delayTask) =>
 					{
 						// We have to make sure to do dispose all of the delay tasks we have created otherwise we will stack overflow
-						request.TimeoutTaskCancellation.Dispose();
-						request.TimeoutTaskCancellation = null;
+						lock (m_usbReadRequestQueue)
+						{
+							request.TimeoutTaskCancellation.Dispose();
+							request.TimeoutTaskCancellation = null;
+						}
 						if (!delayTask.IsCanceled)
 						{
 							// Do all of this retry queue nonsense with a queue lock, so the queue
