@@ -63,6 +63,15 @@ namespace BrisaTix.Tests
             app.WaitFor("JS: Loaded({success: true, obj:null})");
         }
 
+        /// <summary>Reads the board until its SetBoard shows, loads the firmware and starts the update, as the page's buttons do.</summary>
+        private static void UpdateDiscoveredBoard(AppRun app, TestServer server)
+        {
+            UsbCommand(app, "deviceDiscovery");
+            app.WaitFor(SetBoard);
+            LoadFirmware(app, server);
+            UsbCommand(app, "startFirmwareUpdate");
+        }
+
         [Fact]
         public void CheckForDevicesWithNothingPluggedInIsE00()
         {
@@ -184,10 +193,7 @@ namespace BrisaTix.Tests
             using (var server = new TestServer(firmware))
             using (var app = Connect(AppRun.Device(0x04D8, 0xF805, RenvaVelBoard)))
             {
-                UsbCommand(app, "deviceDiscovery");
-                app.WaitFor(SetBoard);
-                LoadFirmware(app, server);
-                UsbCommand(app, "startFirmwareUpdate");
+                UpdateDiscoveredBoard(app, server);
                 app.WaitFor("JS: HandleFirmwareProgress('updateaccepted');");
                 app.WaitFor("JS: HandleFirmwareProgress(100);", 10000);
                 Assert.DoesNotContain(app.Lines, line => line.Contains("'fail'"));
@@ -218,10 +224,7 @@ namespace BrisaTix.Tests
             using (var server = new TestServer(firmware))
             using (var app = Connect(device))
             {
-                UsbCommand(app, "deviceDiscovery");
-                app.WaitFor(SetBoard);
-                LoadFirmware(app, server);
-                UsbCommand(app, "startFirmwareUpdate");
+                UpdateDiscoveredBoard(app, server);
                 app.WaitFor("JS: HandleFirmwareProgress(0);", 10000);
                 app.Unplug(device);
                 app.WaitFor("JS: HandleFirmwareProgress('fail', 'CW01');");
@@ -261,10 +264,7 @@ namespace BrisaTix.Tests
             using (var server = new TestServer(firmware))
             using (var app = Connect(device))
             {
-                UsbCommand(app, "deviceDiscovery");
-                app.WaitFor(SetBoard);
-                LoadFirmware(app, server);
-                UsbCommand(app, "startFirmwareUpdate");
+                UpdateDiscoveredBoard(app, server);
                 app.WaitFor("JS: HandleFirmwareProgress(100);", 10000);
                 Assert.Contains("01" + new string('A', 124) + "2C|", Trace(device.Board));
             }
@@ -293,10 +293,7 @@ namespace BrisaTix.Tests
             using (var server = new TestServer(firmware))
             using (var app = Connect(AppRun.Device(0x04D8, 0x00DF, cdc)))
             {
-                UsbCommand(app, "deviceDiscovery");
-                app.WaitFor(SetBoard);
-                LoadFirmware(app, server);
-                UsbCommand(app, "startFirmwareUpdate");
+                UpdateDiscoveredBoard(app, server);
                 app.WaitFor("JS: HandleFirmwareProgress(100);", 10000);
                 Assert.DoesNotContain(app.Lines, line => line.Contains("'fail'"));
             }
