@@ -167,7 +167,7 @@ namespace BrisaTix
                             m_deviceInterface.Close();
                         }
                     }
-                    catch (Exception e)
+                    catch (Exception)
                     {
                         m_eventManager.OnExecuteJavascript($"HandleConnectionError('E02');");
                         m_deviceInterface.Close();

@@ -46,7 +46,7 @@ namespace BrisaTix
                     break;
                 case Device.Android:
                 default:
-                    Padding = new Thickness(0, 00, 0, 0);
+                    Padding = new Thickness(0, 0, 0, 0);
                     break;
             }
 
@@ -113,7 +113,7 @@ namespace BrisaTix
 
         private void OnActionAjax(string data)
         {
-            JObject jsonData = JObject.Parse(data.ToString());
+            JObject jsonData = JObject.Parse(data);
             AJAXRequest((string)jsonData["url"], (string)jsonData["returnType"], (string)jsonData["cb"]);
         }
 
@@ -133,7 +133,7 @@ namespace BrisaTix
 
         private void OnActionAlert(string data)
         {
-            JObject jsonData = JObject.Parse(data.ToString());
+            JObject jsonData = JObject.Parse(data);
 
             Device.BeginInvokeOnMainThread(async () =>
             {
@@ -191,7 +191,7 @@ namespace BrisaTix
                     });
                 }
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 Device.BeginInvokeOnMainThread(() =>
                 {

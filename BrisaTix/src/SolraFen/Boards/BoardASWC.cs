@@ -28,7 +28,7 @@ namespace SolraFen.Boards
         public static byte[] UnwrapPacket(byte[] packet)
         {
             byte[] buffer = new byte[64];
-            Buffer.BlockCopy(packet, (int)3, buffer, 0, (int)packet[2]);
+            Buffer.BlockCopy(packet, 3, buffer, 0, packet[2]);
 
             return buffer;
         }
@@ -49,7 +49,7 @@ namespace SolraFen.Boards
 
         public static byte CalculateXorChecksum(byte[] input)
         {
-            byte crc = (byte)0;
+            byte crc = 0;
             for (int i = 0; i < input.Length; i++)
             {
                 crc ^= input[i];

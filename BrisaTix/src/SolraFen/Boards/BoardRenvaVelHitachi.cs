@@ -37,7 +37,7 @@ namespace SolraFen.Boards
 
         public static byte CalculateHitachiChecksum(byte[] input)
         {
-            byte crc = (byte)0;
+            byte crc = 0;
             foreach (byte b in input)
             {
                 crc += b;

@@ -90,7 +90,7 @@ namespace SolraFen.Devices
         public void DeviceDiscovery()
         {
             m_waitingOnDeviceInfo = true;
-            byte[] waitForChip = new byte[] { 90, 165, 1 };
+            byte[] waitForChip = new byte[] { 0x5A, 0xA5, 0x01 };
             m_usbInterface.WriteAsync(waitForChip);
         }
         public void InvokeWriteToUSB(string cmd, byte[] buffer)

@@ -60,8 +60,8 @@ namespace SolraFen.Devices
             Buffer.BlockCopy(receivePacket, 0, m_buffer, m_bufferOffset, receivePacket.Length);
             m_bufferOffset += receivePacket.Length;
 
-            int startByteIndex = Array.IndexOf(m_buffer, (byte)0x01);
-            int endByteIndex = Array.IndexOf(m_buffer, (byte)0x04);
+            int startByteIndex = Array.IndexOf(m_buffer, SOT);
+            int endByteIndex = Array.IndexOf(m_buffer, EOT);
             if (startByteIndex >= 0 && endByteIndex >= 4 && endByteIndex > startByteIndex)
             {
                 byte[] validPacket = new byte[endByteIndex - startByteIndex + 1];
@@ -75,7 +75,7 @@ namespace SolraFen.Devices
             }
             if(receivePacket.Length == 1)
             {
-                if (receivePacket[0] == 0x41 || receivePacket[0] == 0x38)
+                if (receivePacket[0] == ACK || receivePacket[0] == FW_DONE)
                 {
                     Array.Clear(m_buffer, 0, m_buffer.Length);
                     m_bufferOffset = 0;
@@ -85,7 +85,7 @@ namespace SolraFen.Devices
             }
             if (receivePacket.Length <= 2)
             {
-                if (receivePacket[0] == 0x39 || m_buffer[0] == 0x39)
+                if (receivePacket[0] == FW_ACK || m_buffer[0] == FW_ACK)
                 {
                     if (m_bufferOffset + receivePacket.Length > m_buffer.Length)
                     {

@@ -1080,12 +1080,12 @@ namespace SolraFen.Devices
 				m_eventManager.OnDebugOutput("DeviceQuararixLtdBootloaderProtocol.Open(): Error setting control transfer BaudRate.");
 				return false;
 			}
-			if (!SiliconLabs_CP210_ControlTransfer.CP210_ControlTransfer_HostToDevice(m_currentUsbInterface, SiliconLabs_CP210_ControlTransfer.RequestType.SET_LINE_CTL, 2048 /* STOP_BIT_1 | PARITY_NONE | BITS_DATA_8 */))
+			if (!SiliconLabs_CP210_ControlTransfer.CP210_ControlTransfer_HostToDevice(m_currentUsbInterface, SiliconLabs_CP210_ControlTransfer.RequestType.SET_LINE_CTL, SiliconLabs_CP210_ControlTransfer.CP210x_LINE_CTL_DEFAULT /* STOP_BIT_1 | PARITY_NONE | BITS_DATA_8 */))
 			{
 				m_eventManager.OnDebugOutput("DeviceQuararixLtdBootloaderProtocol.Open(): Error setting control transfer Line Control.");
 				return false;
 			}
-			if (!SiliconLabs_CP210_ControlTransfer.CP210_ControlTransfer_HostToDevice(m_currentUsbInterface, SiliconLabs_CP210_ControlTransfer.RequestType.SET_MHS, 0 /* 0 == deassert DTR and RTS */))
+			if (!SiliconLabs_CP210_ControlTransfer.CP210_ControlTransfer_HostToDevice(m_currentUsbInterface, SiliconLabs_CP210_ControlTransfer.RequestType.SET_MHS, SiliconLabs_CP210_ControlTransfer.CP210x_MHS_DEFAULT /* deassert DTR and RTS */))
 			{
 				m_eventManager.OnDebugOutput("DeviceQuararixLtdBootloaderProtocol.Open(): Error setting control transfer Line Control State.");
 				return false;

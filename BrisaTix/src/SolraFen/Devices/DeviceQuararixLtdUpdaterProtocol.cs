@@ -9,7 +9,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Xamarin.Essentials;
 using System.Text;
-using static SolraFen.Devices.DeviceQuararixLtdUpdaterProtocol;
 
 namespace SolraFen.Devices
 {
@@ -231,7 +230,7 @@ namespace SolraFen.Devices
 
             public OPERATION_ID OperationId
             {
-                get { return (OPERATION_ID)(FrameBuffer[4] & (byte)0x0F); }
+                get { return (OPERATION_ID)(FrameBuffer[4] & 0x0F); }
             }
 
             /// <summary>
@@ -393,7 +392,7 @@ namespace SolraFen.Devices
         byte[] databuffer = new byte[1500];
         int databufferlength = 0;
 
-        C2UP_DataFrame currentReceiveFrame = new C2UP_DataFrame((byte[])null);
+        C2UP_DataFrame currentReceiveFrame = new C2UP_DataFrame(null);
         public void OnDataReceived(byte[] receivePacket)
         {
             lock (m_DataReceiveLock)
@@ -494,10 +493,8 @@ namespace SolraFen.Devices
             if (success)
             {
                 m_eventManager.OnDebugOutput("GetBootloaderDescriptionString(): Success!");
-                string desc = "";
                 byte len = (byte)rcvframe.DataSegment.Count;
-                desc = Encoding.UTF8.GetString(rcvframe.DataSegment.Array, rcvframe.DataSegment.Offset, len);
-                return desc;
+                return Encoding.UTF8.GetString(rcvframe.DataSegment.Array, rcvframe.DataSegment.Offset, len);
             }
 
             return null;
@@ -543,10 +540,8 @@ namespace SolraFen.Devices
             if (success)
             {
                 m_eventManager.OnDebugOutput("GetApplicationVersionString(): Success!");
-                string desc = "";
                 byte len = (byte)rcvframe.DataSegment.Count;
-                desc = Encoding.UTF8.GetString(rcvframe.DataSegment.Array, rcvframe.DataSegment.Offset, len);
-                return desc;
+                return Encoding.UTF8.GetString(rcvframe.DataSegment.Array, rcvframe.DataSegment.Offset, len);
             }
 
             return null;
@@ -663,13 +658,13 @@ namespace SolraFen.Devices
 
                 return false;
             }
-            if (!SiliconLabs_CP210_ControlTransfer.CP210_ControlTransfer_HostToDevice(m_currentUsbInterface, 0x03, 0x0800, null))
+            if (!SiliconLabs_CP210_ControlTransfer.CP210_ControlTransfer_HostToDevice(m_currentUsbInterface, SiliconLabs_CP210_ControlTransfer.RequestType.SET_LINE_CTL, SiliconLabs_CP210_ControlTransfer.CP210x_LINE_CTL_DEFAULT, null))
             {
                 m_eventManager.OnDebugOutput("DeviceQuararixLtdBootloaderProtocol.Open(): Error setting control transfer Line Control.");
                 return false;
             }
 
-            if (!SiliconLabs_CP210_ControlTransfer.CP210_ControlTransfer_HostToDevice(m_currentUsbInterface, 0x07, 0x00, null))
+            if (!SiliconLabs_CP210_ControlTransfer.CP210_ControlTransfer_HostToDevice(m_currentUsbInterface, SiliconLabs_CP210_ControlTransfer.RequestType.SET_MHS, SiliconLabs_CP210_ControlTransfer.CP210x_MHS_DEFAULT, null))
             {
                 m_eventManager.OnDebugOutput("DeviceQuararixLtdBootloaderProtocol.Open(): Error setting control transfer Line Control State.");
                 return false;

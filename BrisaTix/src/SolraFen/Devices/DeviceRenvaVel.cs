@@ -11,13 +11,13 @@ namespace SolraFen.Devices {
 	abstract class DeviceRenvaVel : IDeviceInterface
 	{
 		//UART
-		private const byte SOT = 0x01;
-		private const byte EOT = 0x04;
+		protected const byte SOT = 0x01;
+		protected const byte EOT = 0x04;
 		private const byte FROM_PC = 0xf0;
 		private const byte FROM_BOARD = 0x0F;
-		private const byte ACK = 65;
-		private const byte FW_ACK = 57;
-		private const byte FW_DONE = 56;
+		protected const byte ACK = 65;
+		protected const byte FW_ACK = 57;
+		protected const byte FW_DONE = 56;
 
 		public enum RECEIVER_STATE
 		{
@@ -124,7 +124,7 @@ namespace SolraFen.Devices {
 				}
 
 				if(bootVersion.Length > 2 && bootVersion[1] == '.'){
-					bootVersion = bootVersion[0].ToString() + bootVersion[2].ToString() + (0).ToString();
+					bootVersion = bootVersion[0].ToString() + bootVersion[2].ToString() + "0";
 				}
 
 				if (!IsASCII(applicationBoardId)){
@@ -359,7 +359,7 @@ namespace SolraFen.Devices {
 			bytes.Add(EOT);
 
 			var checksum = CalculateCommandChecksum(bytes.ToArray());
-			if (command == 0x10) {
+			if (command == (byte)PACKET_COMMAND.REQUEST_UNIT_IDENTIFICATION) {
 				bytes[bytes.Count - 2] = 0x58;
 			} else {
 				bytes[bytes.Count -2] = checksum;
@@ -542,7 +542,7 @@ namespace SolraFen.Devices {
 						firmwareUpdateRetryTimeout = 200;
 						m_eventManager.OnExecuteJavascript("HandleFirmwareProgress('updating');");
 						m_eventManager.OnDebugOutput("### 3. BEGINNING TO SEND FIRMWARE PACKETS");
-						R();
+						SendNextFirmwareBlock();
 					} else {
 						var timeout = 1000;
 						if(this is DeviceSerialAdapter) {
@@ -557,14 +557,14 @@ namespace SolraFen.Devices {
 							m_eventManager.OnExecuteJavascript("HandleFirmwareProgress('updating');");
 							m_eventManager.OnDebugOutput("### 3. BEGINNING TO SEND FIRMWARE PACKETS");
 
-							R();
+							SendNextFirmwareBlock();
 						}, 1, timeout);
 					}
 
 				}
 			}, 8, 1000);
 
-			void R()
+			void SendNextFirmwareBlock()
 			{
 				QueueReadRequest(async () =>
 				{
@@ -657,7 +657,7 @@ namespace SolraFen.Devices {
 								}
 
 							 // Get the next block
-							 R();
+							 SendNextFirmwareBlock();
 							 }
 					 }
 					 else
@@ -675,7 +675,7 @@ namespace SolraFen.Devices {
 							{
 							 // Get the next block
 							 m_usbFirmwareUpdateFile.IncrementBlock();
-							 R();
+							 SendNextFirmwareBlock();
 							}
 					 }
 				 }, firmwareUpdateRetryCount, firmwareUpdateRetryTimeout);
@@ -752,7 +752,7 @@ namespace SolraFen.Devices {
 							{
 								if (m_receiverState == RECEIVER_STATE.REQUESTING_BEGIN_DATA_UPDATE_TRANSFER)
 								{
-									m_receiverState = RECEIVER_STATE.WAITING_FOR_ACK;;
+									m_receiverState = RECEIVER_STATE.WAITING_FOR_ACK;
 									HandleSuccessfulQueueReadRequestFromOnReceive(RECEIVER_STATE.BEGIN_DATA_UPDATE_TRANSFER_OK_RECEIVED);
 									m_firmwareUpdateState?.TrySetResult(RECEIVER_STATE.BEGIN_DATA_UPDATE_TRANSFER_OK_RECEIVED);
 								}
@@ -766,7 +766,7 @@ namespace SolraFen.Devices {
 				} else {
 					if(m_receiverState == RECEIVER_STATE.WAITING_FOR_ACK &&
 					   (unwrappedPacket[0] == ACK || unwrappedPacket[0] == FW_ACK)) {
-						m_receiverState = RECEIVER_STATE.FIRMWARE_UPDATE_PACKET_ACK;;
+						m_receiverState = RECEIVER_STATE.FIRMWARE_UPDATE_PACKET_ACK;
 						HandleSuccessfulQueueReadRequestFromOnReceive(m_receiverState);
 						m_firmwareUpdateState?.TrySetResult(RECEIVER_STATE.FIRMWARE_UPDATE_PACKET_ACK);
 					} else if(m_receiverState == RECEIVER_STATE.SEND_FIRMWARE_UPDATE_PACKET || m_receiverState == RECEIVER_STATE.FIRMWARE_UPDATE_PACKET_RESPONSE) {
@@ -777,7 +777,7 @@ namespace SolraFen.Devices {
 						}
 						else if(IsFwAckValid(unwrappedPacket)) {
 							// Well it is not complete
-							m_receiverState = RECEIVER_STATE.FIRMWARE_UPDATE_PACKET_ACK;;
+							m_receiverState = RECEIVER_STATE.FIRMWARE_UPDATE_PACKET_ACK;
 							HandleSuccessfulQueueReadRequestFromOnReceive(m_receiverState);
 							m_firmwareUpdateState?.TrySetResult(RECEIVER_STATE.FIRMWARE_UPDATE_PACKET_ACK);
 						} else {
@@ -811,7 +811,7 @@ namespace SolraFen.Devices {
 						// states from AXHUB. Since AXHUB was receiving the X_ACKs in FIRMWARE_UPDATE_PACKET_ACK
 						// state, it becomes necessary to deal with that edge case.
 						if(m_receiverState == RECEIVER_STATE.REQUESTING_BEGIN_DATA_UPDATE_TRANSFER) {
-							m_receiverState = RECEIVER_STATE.WAITING_FOR_ACK;;
+							m_receiverState = RECEIVER_STATE.WAITING_FOR_ACK;
 							HandleSuccessfulQueueReadRequestFromOnReceive(RECEIVER_STATE.BEGIN_DATA_UPDATE_TRANSFER_OK_RECEIVED);
 							m_firmwareUpdateState?.TrySetResult(RECEIVER_STATE.BEGIN_DATA_UPDATE_TRANSFER_OK_RECEIVED);
 						}

@@ -98,8 +98,8 @@ namespace SolraFen.Devices
                         Buffer.BlockCopy(receivePacket, 2, m_buffer, m_bufferOffset, dataLength);
 
                         // Scan to see if we have the full packet
-                        int dataStartIndex = Array.IndexOf(m_buffer, (byte)0x01);
-                        int dataEndIndex = Array.IndexOf(m_buffer, (byte)0x04);
+                        int dataStartIndex = Array.IndexOf(m_buffer, SOT);
+                        int dataEndIndex = Array.IndexOf(m_buffer, EOT);
                         if ((dataStartIndex >= 0) && (dataEndIndex >= 4))
                         {
                             // Full message received
@@ -114,7 +114,7 @@ namespace SolraFen.Devices
                         // Packet is in response to a command request, which is normal for the serial adapter
                         // The response packet will be 1-3 bytes long
 
-                        if ((dataLength == 1) && ((receivePacket[2] == 0x41) || (receivePacket[2] == 0x38)))
+                        if ((dataLength == 1) && ((receivePacket[2] == ACK) || (receivePacket[2] == FW_DONE)))
                         {
                             Array.Clear(m_buffer, 0, m_buffer.Length);
                             m_bufferOffset = 0;
@@ -125,7 +125,7 @@ namespace SolraFen.Devices
                             return;
                         }
 
-                        if (((dataLength == 1) || (dataLength == 2)) && ((receivePacket[2] == 0x39) || (m_buffer[0] == 0x39)))
+                        if (((dataLength == 1) || (dataLength == 2)) && ((receivePacket[2] == FW_ACK) || (m_buffer[0] == FW_ACK)))
                         {
                             if (m_bufferOffset == 0)
                             {
@@ -142,7 +142,7 @@ namespace SolraFen.Devices
                             return;
                         }
 
-                        if ((dataLength == 3) && (receivePacket[2] == 0x39))
+                        if ((dataLength == 3) && (receivePacket[2] == FW_ACK))
                         {
                             Buffer.BlockCopy(receivePacket, 2, m_buffer, m_bufferOffset, dataLength);
                             m_bufferOffset += dataLength;
