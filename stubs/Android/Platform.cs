@@ -27,6 +27,7 @@ namespace Android.OS
 
     public enum BuildVersionCodes
     {
+        Lollipop = 21,
         R = 30,
     }
 }

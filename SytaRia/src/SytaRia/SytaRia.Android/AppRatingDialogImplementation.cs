@@ -46,18 +46,18 @@ namespace SytaRia
 
                 var now = System.DateTime.UtcNow.Ticks;
                 var launch_count = pref.GetInt(LAUNCHES, 0) + 1;
-                var date_firstLaunch = pref.GetLong(LAST_PROMPT, 0);
+                var lastPromptTime = pref.GetLong(LAST_PROMPT, 0);
 
-                if (date_firstLaunch == 0)
+                if (lastPromptTime == 0)
                 {
-                    date_firstLaunch = now;
-                    editor.PutLong(LAST_PROMPT, date_firstLaunch);
+                    lastPromptTime = now;
+                    editor.PutLong(LAST_PROMPT, lastPromptTime);
                 }
 
                 if (!pref.GetBoolean(DISABLED, false))
                 {
                     if (launch_count > LAUNCHES_UNTIL_PROMPT
-                        && now > date_firstLaunch + MILLIS_UNTIL_PROMPT * System.TimeSpan.TicksPerMillisecond)
+                        && now > lastPromptTime + MILLIS_UNTIL_PROMPT * System.TimeSpan.TicksPerMillisecond)
                     {
                         isShown = true;
                     }

@@ -12,7 +12,7 @@ namespace SytaRia
     {
         public void SetStatusBarBackgroundColor(Color color)
         {
-            if ((int)Build.VERSION.SdkInt >= 21)
+            if (Build.VERSION.SdkInt >= BuildVersionCodes.Lollipop)
             {
 
                 var window = AndroidPlatform.CurrentActivity.Window;
